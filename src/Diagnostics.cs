@@ -139,7 +139,7 @@ internal static class Diagnostics
             // Each provider gets a fixed argument list; in both cases the prompt arrives on
             // standard input and JSON on standard output, which ReadAnswer parses per provider.
             foreach (string argument in provider == AssistantProvider.Codex
-                ? ["exec", "--sandbox", "read-only", "--ignore-user-config", "--ignore-rules", "--skip-git-repo-check", "--ephemeral", "--json", "--disable", "plugins", "-c", "features.shell_tool=false", "-c", "features.view_image=false", "-c", "web_search=\"disabled\"", "-"]
+                ? (string[])["exec", "--sandbox", "read-only", "--ignore-user-config", "--ignore-rules", "--skip-git-repo-check", "--ephemeral", "--json", "--disable", "plugins", "-c", "features.shell_tool=false", "-c", "features.view_image=false", "-c", "web_search=\"disabled\"", "-"]
                 : ["--print", "--output-format", "json", "--tools", "", "--strict-mcp-config", "--mcp-config", "{\"mcpServers\":{}}", "--setting-sources", "", "--no-session-persistence", "--disable-slash-commands"])
                 start.ArgumentList.Add(argument);
             // The child inherits the launcher's environment minus every CALTEREX_ variable (any
