@@ -1,6 +1,7 @@
 /*
  * The launcher's one window. It holds the settings store and the update state that App hands in,
- * and ApplyWindowTheme gives it and every other window of the launcher a dark title bar.
+ * fills each tab from the settings, and ApplyWindowTheme gives it and every other window of the
+ * launcher a dark title bar. Each tab's handlers live in a partial file of their own.
  */
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -19,6 +20,7 @@ public partial class MainWindow : Window
         this.store = store;
         this.updates = updates;
         InitializeComponent();
+        ShowPlay();
         SourceInitialized += (_, _) => ApplyWindowTheme(new WindowInteropHelper(this).Handle);
     }
 
