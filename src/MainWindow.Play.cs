@@ -35,7 +35,7 @@ public partial class MainWindow
         GameDirectoryBox.Text = Settings.GameDirectory;
         MagnetBox.Text = Settings.Magnet;
         ShowProfiles();
-        ShowModMenu();
+        ShowRuntimeChoices();
     }
 
     void EngineChanged(object sender, RoutedEventArgs e)
@@ -43,10 +43,11 @@ public partial class MainWindow
         if (EngineBox.SelectedItem is not EngineChoice engine || engine == Settings.Engine) return;
         Settings.Engine = engine;
         store.Save();
-        ShowModMenu();
+        ShowBindings();
+        ShowRuntimeChoices();
     }
 
-    void VendorChanged(object sender, RoutedEventArgs e) => ShowModMenu();
+    void VendorChanged(object sender, RoutedEventArgs e) => ShowRuntimeChoices();
 
     void LibraryClick(object sender, RoutedEventArgs e)
     {
@@ -54,7 +55,7 @@ public partial class MainWindow
         Settings.Library = folder;
         store.Save();
         LibraryBox.Text = store.Library;
-        ShowModMenu();
+        ShowRuntimeChoices();
     }
 
     void ComponentOptionClick(object sender, RoutedEventArgs e)
@@ -73,7 +74,7 @@ public partial class MainWindow
             InstallText.Text = $"{receipt.Engine} {receipt.Tag} pronto para jogar.";
         }
         catch (Exception error) { InstallText.Text = error.Message; }
-        finally { InstallButton.IsEnabled = true; ShowModMenu(); }
+        finally { InstallButton.IsEnabled = true; ShowRuntimeChoices(); }
     }
 
     async Task<RuntimeReceipt> InstallLatestAsync(RuntimeInstaller installer)
@@ -164,8 +165,15 @@ public partial class MainWindow
         ShowProfiles();
     }
 
-    void ShowModMenu() => ModMenuButton.Visibility = new LicenseAccess(store.Home, mod: true).Read() is not null && TurboOptions.IsSupported(Runtime)
-        ? Visibility.Visible : Visibility.Collapsed;
+    /// <summary>
+    /// The Turbo options and the Mod Menu are offered only for a runtime that supports them.
+    /// </summary>
+    void ShowRuntimeChoices()
+    {
+        var supported = TurboOptions.IsSupported(Runtime);
+        PictureTurboButton.Visibility = ControlsTurboButton.Visibility = supported ? Visibility.Visible : Visibility.Collapsed;
+        ModMenuButton.Visibility = supported && new LicenseAccess(store.Home, mod: true).Read() is not null ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     void LicensesClick(object sender, RoutedEventArgs e)
     {
@@ -180,7 +188,7 @@ public partial class MainWindow
             else new LicenseWindow(choice.Selection == "enter-mod" ? mod : launcher, this).ShowDialog();
         }
         catch (Exception error) { PlayText.Text = error.Message; }
-        finally { ShowModMenu(); }
+        finally { ShowRuntimeChoices(); }
     }
 
     async void PlayClick(object sender, RoutedEventArgs e) => await PlayAsync(false);
@@ -261,7 +269,7 @@ public partial class MainWindow
         var result = key is null ? null : await access.VerifyAsync(key);
         if (result?.Status == "active") return true;
         new LicenseWindow(access, this, result?.Error).ShowDialog();
-        ShowModMenu();
+        ShowRuntimeChoices();
         return false;
     }
 

@@ -21,6 +21,10 @@ public partial class MainWindow : Window
         this.updates = updates;
         InitializeComponent();
         ShowPlay();
+        ShowGraphics();
+        ShowControls();
+        TurboPage.SaveRequested += TurboSaveRequested;
+        TurboPage.BackRequested += (_, _) => CloseTurbo();
         SourceInitialized += (_, _) => ApplyWindowTheme(new WindowInteropHelper(this).Handle);
     }
 

@@ -71,4 +71,22 @@ public sealed class KeyBindingsTests
         var error = Assert.Throws<ArgumentException>(() => KeyBindings.Normalize("W, Banana", EngineChoice.Vodka));
         Assert.Contains("Banana", error.Message);
     }
+
+    [Fact]
+    public void CapturedKeysAreNamesThatNormalizeAccepts()
+    {
+        Assert.Equal("Ctrl, 0x2E, F1, A", KeyBindings.Normalize(string.Join(",", new[] { 162, 46, 112, 65 }.Select(KeyBindings.VirtualKey)), EngineChoice.LarpCity));
+        Assert.Throws<ArgumentException>(() => KeyBindings.Normalize(KeyBindings.VirtualKey(255), EngineChoice.Vodka));
+    }
+
+    [Fact]
+    public void ActionsFollowTheSchemeOnlyForVodka()
+    {
+        var leftHanded = KeyBindings.Actions(EngineChoice.Vodka, "canhoto").ToDictionary(action => action.Id);
+        Assert.Equal("Mouse1", leftHanded["LT"].Default);
+        Assert.StartsWith("Atirar", leftHanded["LT"].Action);
+        Assert.Equal("Pausar", leftHanded["Menu"].Action);
+        Assert.Equal("Space, Enter", KeyBindings.Actions(EngineChoice.Vodka, "desconhecido").Single(action => action.Id == "A").Default);
+        Assert.Equal(KeyBindings.Actions(EngineChoice.LarpCity), KeyBindings.Actions(EngineChoice.LarpCity, "canhoto"));
+    }
 }

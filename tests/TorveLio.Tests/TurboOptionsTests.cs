@@ -42,4 +42,18 @@ public sealed class TurboOptionsTests : IDisposable
         Assert.DoesNotContain("draw_distance = high", File.ReadAllLines(path));
         Assert.Contains("player_name = Ana", File.ReadAllLines(path));
     }
+
+    [Fact]
+    public void ApplyPictureTranslatesTheGraphicsChoices()
+    {
+        var path = Path.Combine(folder, "settings.ini");
+        var graphics = new GraphicsProfile { FrameGeneration = "dlss3", FrameLimit = 40, TextureDetail = "-1", ReflexBoost = true, Sharpening = "0", DisplayMode = "windowed" };
+        TurboOptions.ApplyPicture(path, graphics.ForSafeTurboStartup(), false);
+        Assert.Contains("frame_generation = off", File.ReadAllLines(path));
+        TurboOptions.ApplyPicture(path, graphics, false);
+        var lines = File.ReadAllLines(path);
+        Assert.Equal(["display_mode = windowed", "frame_generation = 3x", "frame_generator = dlss", "frame_rate = 40", "reflex = boost", "texture_detail = 1 level down", "upscaler_sharpening = off"],
+            lines.Where(line => line.StartsWith("frame_") || line.StartsWith("texture") || line.StartsWith("reflex") || line.StartsWith("upscaler_sharpening") || line.StartsWith("display")).Order());
+        Assert.Equal("dlss3", graphics.FrameGeneration);
+    }
 }
