@@ -166,12 +166,14 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The Turbo options and the Mod Menu are offered only for a runtime that supports them.
+    /// The Turbo options and the Mod Menu are offered only for a runtime that supports them, and
+    /// the NVIDIA Profile Inspector only for NVIDIA.
     /// </summary>
     void ShowRuntimeChoices()
     {
         var supported = TurboOptions.IsSupported(Runtime);
         PictureTurboButton.Visibility = ControlsTurboButton.Visibility = supported ? Visibility.Visible : Visibility.Collapsed;
+        InspectorPanel.Visibility = Vendor == GpuVendor.Nvidia ? Visibility.Visible : Visibility.Collapsed;
         ModMenuButton.Visibility = supported && new LicenseAccess(store.Home, mod: true).Read() is not null ? Visibility.Visible : Visibility.Collapsed;
     }
 

@@ -23,6 +23,7 @@ public partial class MainWindow : Window
         ShowPlay();
         ShowGraphics();
         ShowControls();
+        ShowTools();
         TurboPage.SaveRequested += TurboSaveRequested;
         TurboPage.BackRequested += (_, _) => CloseTurbo();
         SourceInitialized += (_, _) => ApplyWindowTheme(new WindowInteropHelper(this).Handle);
