@@ -23,13 +23,9 @@ internal sealed record PcHardware(string Cpu, string Gpu, long RamMb, long VramM
             {
                 using var adapter = adapters!.OpenSubKey(name);
                 if (adapter?.GetValue("DriverDesc") is not string description) continue;
-                var memory = adapter.GetValue("HardwareInformation.qwMemorySize") switch
-                {
-                    long bytes => bytes,
-                    int bytes => (uint)bytes,
-                    byte[] { Length: >= 4 } bytes => BitConverter.ToUInt32(bytes),
-                    _ => adapter.GetValue("HardwareInformation.MemorySize") switch { int bytes => (uint)bytes, byte[] { Length: >= 4 } bytes => BitConverter.ToUInt32(bytes), _ => 0L }
-                };
+                // Newer drivers write a QWORD; older ones a DWORD or four bytes that overflow past 4 GB.
+                var memory = adapter.GetValue("HardwareInformation.qwMemorySize") is long large ? large
+                    : adapter.GetValue("HardwareInformation.MemorySize") switch { int bytes => (uint)bytes, byte[] { Length: >= 4 } bytes => BitConverter.ToUInt32(bytes), _ => 0L };
                 if (gpu.Length == 0 || memory > vram) { gpu = description; vram = memory; }
             }
             catch (System.Security.SecurityException) { }
