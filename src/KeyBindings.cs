@@ -287,7 +287,7 @@ public static class KeyBindings
     static readonly HashSet<string> AllowedCombinations = new(StringComparer.OrdinalIgnoreCase)
     {
         "A|Handbrake", "X|Handbrake", "LT|VehicleAim", "DpadUp|LookUp", "DpadDown|LookDown", "DpadLeft|LookLeft", "DpadRight|LookRight", "DpadLeft|AircraftYawLeft", "DpadRight|AircraftYawRight", "RB|AircraftYawLeft", "DpadRight|AircraftYawRight",
-        "X|SwitchShoulder", "B|Dive", "LS|Dive", "RS|Focus",
+        "X|SwitchShoulder", "B|Dive", "LS|Dive", "RS|Focus", "RT|VehicleAim", "LB|AircraftYawLeft",
     };
 
     /// <summary>
