@@ -184,16 +184,12 @@ public sealed class RuntimeInstaller
     public async Task VerifyAsync(RuntimeReceipt receipt, CancellationToken token)
     {
         var exe = Executable(receipt); var bin = Path.GetDirectoryName(exe)!;
-        // exeValid ends up true exactly when the executable is missing or its hash differs from
+        // exeChanged ends up true exactly when the executable is missing or its hash differs from
         // the receipt. That case throws.
-        bool exeValid = !File.Exists(exe);
-        if (!exeValid)
-        {
-            string expected = receipt.ExeSha;
-            string actual = await FileHashAsync(exe, token);
-            exeValid = !expected.Equals(actual, StringComparison.OrdinalIgnoreCase);
-        }
-        if (exeValid) throw new IOException("O executável instalado mudou. Use Baixar e instalar para reparar.");
+        bool exeChanged = !File.Exists(exe);
+        if (!exeChanged)
+            exeChanged = !receipt.ExeSha.Equals(await FileHashAsync(exe, token), StringComparison.OrdinalIgnoreCase);
+        if (exeChanged) throw new IOException("O executável instalado mudou. Use Baixar e instalar para reparar.");
         // The dependency check runs against the executable's own folder: the package root for
         // Vodka, bin for LarpCity.
         ValidateDependencies(bin, receipt);
@@ -306,11 +302,11 @@ public sealed class RuntimeInstaller
             await Task.Run(() => Extract(zip, content, token), token);
             var candidate = Path.Combine(content, "nvidiaProfileInspector.exe");
             if (!File.Exists(candidate)) throw new IOException("Executável do utilitário ausente.");
-            var candidateHash = Path.Combine(content, "exe.sha256");
+            var candidateReceiptPath = Path.Combine(content, "exe.sha256");
             var actual = await FileHashAsync(candidate, token);
             // The executable hash is stored next to it, and later calls compare against this text
             // with an ordinal match.
-            File.WriteAllText(candidateHash, actual);
+            File.WriteAllText(candidateReceiptPath, actual);
             // Any folder already at the destination is renamed aside rather than deleted, which
             // frees the name for the move.
             if (Directory.Exists(destination)) Directory.Move(destination, destination + ".backup-" + Guid.NewGuid().ToString("N"));
