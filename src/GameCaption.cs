@@ -54,8 +54,8 @@ internal sealed class GameCaption : Window
         // Read-modify-write keeps the existing extended style bits and adds TransparentToolWindow.
         SetWindowLongPtr(handle, ExtendedStyleIndex, new IntPtr(style.ToInt64() | TransparentToolWindow));
         MainWindow.ApplyWindowTheme(game);
-        int retro = 0x00202020;
-        DwmSetWindowAttribute(game, 35, ref retro, 4);
+        int captionColor = 0x00202020;
+        DwmSetWindowAttribute(game, 35, ref captionColor, 4);
     }
 
     internal void Position()

@@ -69,12 +69,12 @@ static class TurboOptions
         // name.
         if (advanced)
             foreach (var (key, value) in Validated(graphics.TurboOptions, false)) settings[key] = value;
-        var settingsPath = path + ".calterex";
-        var snapshot = File.Exists(settingsPath)
-            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(settingsPath)) ?? []
+        var snapshotPath = path + ".calterex";
+        var snapshot = File.Exists(snapshotPath)
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(snapshotPath)) ?? []
             : new Dictionary<string, string>();
         LauncherStore.UpdateIni(path, settings, snapshot);
-        LauncherStore.WriteAtomic(settingsPath, JsonSerializer.Serialize(settings));
+        LauncherStore.WriteAtomic(snapshotPath, JsonSerializer.Serialize(settings));
     }
 }
 
