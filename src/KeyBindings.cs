@@ -359,7 +359,7 @@ public static class KeyBindings
 
             var name = trimmed[..offset].Trim();
             var value = trimmed[(offset + 1)..].Trim();
-            if (name.Equals("AimSensitivity", StringComparison.OrdinalIgnoreCase) && double.TryParse(value, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var factor) && factor > 0)
+            if (name.Equals("AimSensitivity", StringComparison.OrdinalIgnoreCase) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var factor) && factor > 0)
             {
                 // This reverses Build's factor. Example: 0.003 / 0.0015 × 100 = 200. The result is
                 // clamped to 5–400, and factors of zero or below are ignored.

@@ -59,7 +59,7 @@ public sealed class GraphicsProfile
         // Only these keys are emitted. For example, FrameGeneration "dlss3" gives frame_generation
         // "3x" and frame_generator "dlss", "xess" gives "2x" and "xess", and "off" gives "off" and
         // "fsr".
-        Dictionary<string, string> values = new()
+        return new()
         {
             ["resolution"] = Resolution,
             ["upscaler"] = Upscaler,
@@ -69,7 +69,6 @@ public sealed class GraphicsProfile
             ["reflex"] = Reflex ? "on" : "off",
             ["texture_detail"] = TextureDetail
         };
-        return values;
     }
 }
 
